@@ -37,7 +37,10 @@ namespace TaltaTia
             {
                 if (e.Status == WebExceptionStatus.ProtocolError)
                 {
-                    statusCode = ((HttpWebResponse)e.Response).StatusCode;
+                    using (HttpWebResponse res = (HttpWebResponse)e.Response)
+                    {
+                        statusCode = res.StatusCode;
+                    }
                 }
             }
             catch { }
