@@ -279,7 +279,7 @@ namespace TaltaTia
 
                 using (HttpWebResponse response = (HttpWebResponse)hookResultRequest.GetResponse())
                 {
-                    long code = (int)response.StatusCode;
+                    int code = (int)response.StatusCode;
                     if (code > 300)
                     {
                         return Marshal.StringToHGlobalAuto(code.ToString());
