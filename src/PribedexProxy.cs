@@ -263,21 +263,21 @@ namespace TaltaTia
             try
             {
 
-                HttpWebRequest hookResultRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
+                HttpWebRequest apiRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
 
-                hookResultRequest.Method = "POST";
-                hookResultRequest.Headers.Add("Authorization", "Basic <BASIC_AUTH_TOKEN>");
-                hookResultRequest.Accept = "application/json";
-                hookResultRequest.ContentType = "application/json";
-                hookResultRequest.Timeout = 5000;
-                hookResultRequest.Proxy = proxy;
+                apiRequest.Method = "POST";
+                apiRequest.Headers.Add("Authorization", "Basic <BASIC_AUTH_TOKEN>");
+                apiRequest.Accept = "application/json";
+                apiRequest.ContentType = "application/json";
+                apiRequest.Timeout = 5000;
+                apiRequest.Proxy = proxy;
 
-                using (StreamWriter streamWriter = new StreamWriter(hookResultRequest.GetRequestStream()))
+                using (StreamWriter streamWriter = new StreamWriter(apiRequest.GetRequestStream()))
                 {
                     streamWriter.Write(requestInfo);
                 }
 
-                using (HttpWebResponse response = (HttpWebResponse)hookResultRequest.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)apiRequest.GetResponse())
                 {
                     int code = (int)response.StatusCode;
                     if (code > 300)
@@ -323,21 +323,21 @@ namespace TaltaTia
             try
             {
 
-                HttpWebRequest hookResultRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
+                HttpWebRequest apiRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
 
-                hookResultRequest.Method = "POST";
-                hookResultRequest.Headers.Add("Authorization", "Basic <BASIC_AUTH_TOKEN>");
-                hookResultRequest.Accept = "application/json";
-                hookResultRequest.ContentType = "application/json";
-                hookResultRequest.Timeout = 5000;
-                hookResultRequest.Proxy = proxy;
+                apiRequest.Method = "POST";
+                apiRequest.Headers.Add("Authorization", "Basic <BASIC_AUTH_TOKEN>");
+                apiRequest.Accept = "application/json";
+                apiRequest.ContentType = "application/json";
+                apiRequest.Timeout = 5000;
+                apiRequest.Proxy = proxy;
 
-                using (StreamWriter streamWriter = new StreamWriter(hookResultRequest.GetRequestStream()))
+                using (StreamWriter streamWriter = new StreamWriter(apiRequest.GetRequestStream()))
                 {
                     streamWriter.Write(requestInfo);
                 }
 
-                using (HttpWebResponse response = (HttpWebResponse)hookResultRequest.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)apiRequest.GetResponse())
                 using (Stream st = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(st))
                 {
